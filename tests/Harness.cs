@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -84,16 +85,31 @@ namespace VirtualDisplayTray.Tests
             return condition();
         }
 
+        // One UI thread for every test, as the program has: Mono's WinForms stops ticking timers
+        // in a message loop on a new thread once another thread has run a modal dialog.
+        private static readonly BlockingCollection<Action> staWork = StartSta();
+
+        private static BlockingCollection<Action> StartSta()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread thread = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
         /// <summary>
-        /// Runs the body on its own STA thread, as Program.Main runs, and rethrows its failure.
+        /// Runs the body on the tests' STA thread, as Program.Main runs, and rethrows its failure.
         /// </summary>
         public static void OnSta(Action body)
         {
             Exception failure = null;
-            Thread thread = new Thread(() => { try { body(); } catch (Exception ex) { failure = ex; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                staWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } done.Set(); });
+                done.Wait();
+            }
             if (failure != null) throw new Exception(failure.Message, failure);
         }
     }

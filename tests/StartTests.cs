@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -13,64 +14,73 @@ namespace VirtualDisplayTray.Tests
         [Fact]
         public void FirstStartUnpacksTrustsCertificateAndRegistersTask()
         {
-            Harness.NewMachine();
-            new TrayAppContext();
-
-            string dir = Harness.InstallDir;
-            Assembly exe = typeof(TrayAppContext).Assembly;
-            foreach (string name in new[] { "IddSampleDriver.inf", "IddSampleDriver.dll", "iddsampledriver.cat", "Virtual_Display_Driver.cer", "option.txt" })
+            Harness.OnSta(() =>
             {
-                using (StreamReader resource = new StreamReader(exe.GetManifestResourceStream("DriverFiles." + name)))
-                {
-                    Assert.Equal(resource.ReadToEnd(), File.ReadAllText(Path.Combine(dir, name)));
-                }
-            }
-            Assert.Equal(File.ReadAllBytes(exe.Location), File.ReadAllBytes(Path.Combine(dir, "VirtualDisplayTray.exe")));
-            Assert.True(File.Exists(Harness.State("certstore/root/Virtual_Display_Driver.cer")));
-            Assert.True(File.Exists(Harness.State("certstore/TrustedPublisher/Virtual_Display_Driver.cer")));
-            Assert.Equal("TR=\"" + Path.Combine(dir, "VirtualDisplayTray.exe") + "\"\nSC=ONLOGON\nRL=HIGHEST\n",
-                File.ReadAllText(Harness.State("tasks/VirtualDisplayTray")));
+                Harness.NewMachine();
+                new TrayAppContext();
 
-            string log = Harness.LogText;
-            Assert.Contains("certutil.exe -addstore -f root", log);
-            Assert.Contains("certutil.exe -addstore -f TrustedPublisher", log);
-            Assert.Contains("/SC ONLOGON /RL HIGHEST /F => exit code 0", log);
-            Assert.DoesNotContain("exit code 1", log);
-            Assert.Contains("Tray ready. Initial state: off", log);
+                string dir = Harness.InstallDir;
+                Assembly exe = typeof(TrayAppContext).Assembly;
+                foreach (string name in new[] { "IddSampleDriver.inf", "IddSampleDriver.dll", "iddsampledriver.cat", "Virtual_Display_Driver.cer", "option.txt" })
+                {
+                    using (StreamReader resource = new StreamReader(exe.GetManifestResourceStream("DriverFiles." + name)))
+                    {
+                        Assert.Equal(resource.ReadToEnd(), File.ReadAllText(Path.Combine(dir, name)));
+                    }
+                }
+                Assert.Equal(File.ReadAllBytes(exe.Location), File.ReadAllBytes(Path.Combine(dir, "VirtualDisplayTray.exe")));
+                Assert.True(File.Exists(Harness.State("certstore/root/Virtual_Display_Driver.cer")));
+                Assert.True(File.Exists(Harness.State("certstore/TrustedPublisher/Virtual_Display_Driver.cer")));
+                Assert.Equal("TR=\"" + Path.Combine(dir, "VirtualDisplayTray.exe") + "\"\nSC=ONLOGON\nRL=HIGHEST\n",
+                    File.ReadAllText(Harness.State("tasks/VirtualDisplayTray")));
+
+                string log = Harness.LogText;
+                Assert.Contains("certutil.exe -addstore -f root", log);
+                Assert.Contains("certutil.exe -addstore -f TrustedPublisher", log);
+                Assert.Contains("/SC ONLOGON /RL HIGHEST /F => exit code 0", log);
+                Assert.DoesNotContain("exit code 1", log);
+                Assert.Contains("Tray ready. Initial state: off", log);
+            });
         }
 
         [Fact]
         public void SecondStartRepeatsNoSetup()
         {
-            Harness.NewMachine();
-            new TrayAppContext();
-            File.Delete(Harness.State("tasks/VirtualDisplayTray"));
-            File.WriteAllText(Path.Combine(Harness.InstallDir, "option.txt"), "edited");
+            Harness.OnSta(() =>
+            {
+                Harness.NewMachine();
+                new TrayAppContext();
+                File.Delete(Harness.State("tasks/VirtualDisplayTray"));
+                File.WriteAllText(Path.Combine(Harness.InstallDir, "option.txt"), "edited");
 
-            new TrayAppContext();
+                new TrayAppContext();
 
-            string secondStart = Harness.LogText.Substring(Harness.LogText.LastIndexOf("Starting VirtualDisplayTray.exe"));
-            Assert.DoesNotContain("First run detected", secondStart);
-            Assert.DoesNotContain("certutil", secondStart);
-            Assert.DoesNotContain("schtasks", secondStart);
-            Assert.Contains("Tray ready. Initial state: off", secondStart);
-            Assert.False(File.Exists(Harness.State("tasks/VirtualDisplayTray")));
-            Assert.Equal("edited", File.ReadAllText(Path.Combine(Harness.InstallDir, "option.txt")));
+                string secondStart = Harness.LogText.Substring(Harness.LogText.LastIndexOf("Starting VirtualDisplayTray.exe"));
+                Assert.DoesNotContain("First run detected", secondStart);
+                Assert.DoesNotContain("certutil", secondStart);
+                Assert.DoesNotContain("schtasks", secondStart);
+                Assert.Contains("Tray ready. Initial state: off", secondStart);
+                Assert.False(File.Exists(Harness.State("tasks/VirtualDisplayTray")));
+                Assert.Equal("edited", File.ReadAllText(Path.Combine(Harness.InstallDir, "option.txt")));
+            });
         }
 
         [Fact]
         public void SetupFailureIsShownAndLoggedAndTrayStillStarts()
         {
-            Harness.NewMachine();
-            // A folder where the INF goes makes its extraction fail.
-            Directory.CreateDirectory(Path.Combine(Harness.InstallDir, "IddSampleDriver.inf"));
-            var dialogs = Harness.AnswerDialogs(DialogResult.OK);
+            Harness.OnSta(() =>
+            {
+                Harness.NewMachine();
+                // A folder where the INF goes makes its extraction fail.
+                Directory.CreateDirectory(Path.Combine(Harness.InstallDir, "IddSampleDriver.inf"));
+                List<string> dialogs = Harness.AnswerDialogs(DialogResult.OK);
 
-            new TrayAppContext();
+                new TrayAppContext();
 
-            Assert.Equal(new[] { "Virtual Display Tray: OK" }, dialogs);
-            Assert.Contains("First-run setup FAILED", Harness.LogText);
-            Assert.Contains("Tray ready. Initial state: off", Harness.LogText);
+                Assert.Equal(new[] { "Virtual Display Tray: OK" }, dialogs);
+                Assert.Contains("First-run setup FAILED", Harness.LogText);
+                Assert.Contains("Tray ready. Initial state: off", Harness.LogText);
+            });
         }
 
         [Fact]
@@ -78,10 +88,15 @@ namespace VirtualDisplayTray.Tests
         {
             Harness.NewMachine();
             bool createdNew;
+            // Held on the test's own thread: Main runs on the tests' UI thread, as a second start.
             using (Mutex running = new Mutex(true, @"Global\VirtualDisplayTray_SingleInstance", out createdNew))
             {
-                var dialogs = Harness.AnswerDialogs(DialogResult.OK);
-                typeof(TrayAppContext).Assembly.EntryPoint.Invoke(null, null);
+                List<string> dialogs = null;
+                Harness.OnSta(() =>
+                {
+                    dialogs = Harness.AnswerDialogs(DialogResult.OK);
+                    typeof(TrayAppContext).Assembly.EntryPoint.Invoke(null, null);
+                });
 
                 Assert.Equal(new[] { "Virtual Display Tray: OK" }, dialogs);
                 Assert.False(Directory.Exists(Harness.InstallDir));
