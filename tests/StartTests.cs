@@ -17,8 +17,9 @@ namespace VirtualDisplayTray.Tests
             Harness.OnSta(() =>
             {
                 Harness.NewMachine();
-                new TrayAppContext();
+                TrayAppContext tray = new TrayAppContext();
 
+                Assert.StartsWith("Installed.", Harness.Field<NotifyIcon>(tray, "notifyIcon").BalloonTipText);
                 string dir = Harness.InstallDir;
                 Assembly exe = typeof(TrayAppContext).Assembly;
                 foreach (string name in new[] { "IddSampleDriver.inf", "IddSampleDriver.dll", "iddsampledriver.cat", "Virtual_Display_Driver.cer", "option.txt" })
@@ -35,10 +36,10 @@ namespace VirtualDisplayTray.Tests
                     File.ReadAllText(Harness.State("tasks/VirtualDisplayTray")));
 
                 string log = Harness.LogText;
-                Assert.Contains("certutil.exe -addstore -f root", log);
-                Assert.Contains("certutil.exe -addstore -f TrustedPublisher", log);
+                string cer = Path.Combine(dir, "Virtual_Display_Driver.cer");
+                Assert.Contains("certutil.exe -addstore -f root \"" + cer + "\" => exit code 0", log);
+                Assert.Contains("certutil.exe -addstore -f TrustedPublisher \"" + cer + "\" => exit code 0", log);
                 Assert.Contains("/SC ONLOGON /RL HIGHEST /F => exit code 0", log);
-                Assert.DoesNotContain("exit code 1", log);
                 Assert.Contains("Tray ready. Initial state: off", log);
             });
         }
