@@ -110,7 +110,7 @@ namespace VirtualDisplayTray.Tests
                 Harness.NewMachine();
                 TrayAppContext tray = new TrayAppContext();
                 File.Delete(Path.Combine(Harness.InstallDir, "IddSampleDriver.inf"));
-                List<string> dialogs = Harness.AnswerDialogs(DialogResult.OK);
+                List<string> dialogs = Harness.AnswerNextDialog(DialogResult.OK);
 
                 Harness.MenuItem(tray, "Enable").PerformClick();
 

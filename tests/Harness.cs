@@ -57,7 +57,7 @@ namespace VirtualDisplayTray.Tests
         /// Answers the next message box opened on this thread, and records it as "caption: button
         /// texts". MessageBox.Show runs a modal loop, in which the timer ticks.
         /// </summary>
-        public static List<string> AnswerDialogs(DialogResult answer)
+        public static List<string> AnswerNextDialog(DialogResult answer)
         {
             List<string> seen = new List<string>();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();

@@ -45,7 +45,7 @@ namespace VirtualDisplayTray.Tests
                 tray.ThreadExit += (s, e) => exited = true;
                 NotifyIcon icon = Harness.Field<NotifyIcon>(tray, "notifyIcon");
 
-                List<string> dialogs = Harness.AnswerDialogs(DialogResult.No);
+                List<string> dialogs = Harness.AnswerNextDialog(DialogResult.No);
                 Harness.MenuItem(tray, "Uninstall completely").PerformClick();
 
                 Assert.Equal(new[] { "Uninstall Virtual Display Tray: Yes No" }, dialogs);
@@ -56,7 +56,7 @@ namespace VirtualDisplayTray.Tests
                 Thread.Sleep(1500);
                 Assert.True(File.Exists(Path.Combine(Harness.InstallDir, "IddSampleDriver.dll")));
 
-                Harness.AnswerDialogs(DialogResult.Yes);
+                Harness.AnswerNextDialog(DialogResult.Yes);
                 Harness.MenuItem(tray, "Uninstall completely").PerformClick();
 
                 Assert.True(exited);

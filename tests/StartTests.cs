@@ -74,7 +74,7 @@ namespace VirtualDisplayTray.Tests
                 Harness.NewMachine();
                 // A folder where the INF goes makes its extraction fail.
                 Directory.CreateDirectory(Path.Combine(Harness.InstallDir, "IddSampleDriver.inf"));
-                List<string> dialogs = Harness.AnswerDialogs(DialogResult.OK);
+                List<string> dialogs = Harness.AnswerNextDialog(DialogResult.OK);
 
                 new TrayAppContext();
 
@@ -95,7 +95,7 @@ namespace VirtualDisplayTray.Tests
                 List<string> dialogs = null;
                 Harness.OnSta(() =>
                 {
-                    dialogs = Harness.AnswerDialogs(DialogResult.OK);
+                    dialogs = Harness.AnswerNextDialog(DialogResult.OK);
                     typeof(TrayAppContext).Assembly.EntryPoint.Invoke(null, null);
                 });
 
