@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -390,6 +391,12 @@ namespace VirtualDisplayTrayApp
                     IddDeviceInstaller.RemoveAllDevices();
                 }
                 RemoveDriverPackage();
+
+                // The certificate that first-run setup trusted is removed from both stores again,
+                // found by its thumbprint.
+                string thumbprint = new X509Certificate2(Path.Combine(installDir, "Virtual_Display_Driver.cer")).Thumbprint;
+                RunHidden("certutil.exe", "-delstore root " + thumbprint);
+                RunHidden("certutil.exe", "-delstore TrustedPublisher " + thumbprint);
             }
             catch (Exception ex) { Log("Uninstall device removal warning: " + ex.Message); }
 
@@ -669,13 +676,21 @@ namespace VirtualDisplayTrayApp
                 // INSTALLFLAG_FORCE installs this INF even when a driver that ranks better is
                 // already present.
                 ok = UpdateDriverForPlugAndPlayDevices(IntPtr.Zero, HWID, infPath, INSTALLFLAG_FORCE, out reboot);
-                if (!ok) throw new Exception("UpdateDriverForPlugAndPlayDevices failed (Win32 error " + Marshal.GetLastWin32Error() + ")");
+                if (!ok)
+                {
+                    int error = Marshal.GetLastWin32Error();
+                    // The device registered above is removed again, so a failed install leaves no
+                    // device that later counts would take for an enabled display.
+                    SetupDiCallClassInstaller(DIF_REMOVE, devInfoSet, ref data);
+                    throw new Exception("UpdateDriverForPlugAndPlayDevices failed (Win32 error " + error + ")");
+                }
 
                 return reboot ? "installed-reboot-required" : "installed";
             }
             finally
             {
-                // The list is destroyed on every path. The created device itself stays registered.
+                // The list is destroyed on every path. The created device itself stays registered
+                // unless the driver install failed.
                 SetupDiDestroyDeviceInfoList(devInfoSet);
             }
         }

@@ -117,9 +117,9 @@ namespace VirtualDisplayTray.Tests
                 Assert.Equal(new[] { "Virtual Display Tray: OK" }, dialogs);
                 Assert.Contains("ENABLE FAILED: System.Exception: UpdateDriverForPlugAndPlayDevices failed (Win32 error 2)", Harness.LogText);
                 Assert.StartsWith("Failed to enable", Harness.Field<NotifyIcon>(tray, "notifyIcon").BalloonTipText);
-                // The device was registered before the driver install failed, and the state follows it.
-                Assert.Equal(1, IddDeviceInstaller.CountDevices());
-                AssertState(tray, "on", "iconOn", "Disable virtual display");
+                // The device registered before the driver install failed is removed again.
+                Assert.Equal(0, IddDeviceInstaller.CountDevices());
+                AssertState(tray, "off", "iconOff", "Enable virtual display");
             });
         }
     }

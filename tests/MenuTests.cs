@@ -64,6 +64,8 @@ namespace VirtualDisplayTray.Tests
                 Assert.Equal(0, IddDeviceInstaller.CountDevices());
                 Assert.Empty(Directory.GetDirectories(Harness.State("driverstore")));
                 Assert.False(File.Exists(Harness.State("tasks/VirtualDisplayTray")));
+                Assert.Empty(Directory.GetFiles(Harness.State("certstore/root")));
+                Assert.Empty(Directory.GetFiles(Harness.State("certstore/TrustedPublisher")));
                 Assert.True(Directory.Exists(Harness.InstallDir));
                 Assert.True(Harness.WaitFor(() => !Directory.Exists(Harness.InstallDir)));
             });
