@@ -444,8 +444,7 @@ namespace VirtualDisplayTrayApp
                 }
                 // GetHicon creates a separate icon handle, so the icon remains valid after the
                 // bitmap is disposed.
-                IntPtr h = bmp.GetHicon();
-                return Icon.FromHandle(h);
+                return Icon.FromHandle(bmp.GetHicon());
             }
         }
 
