@@ -278,15 +278,15 @@ namespace VirtualDisplayTrayApp
                 foreach (string rawLine in output.Split('\n'))
                 {
                     string line = rawLine.TrimEnd('\r');
-                    Match m1 = Regex.Match(line, @"^Published Name\s*:\s*(oem\d+\.inf)", RegexOptions.IgnoreCase);
-                    if (m1.Success)
+                    Match publishedMatch = Regex.Match(line, @"^Published Name\s*:\s*(oem\d+\.inf)", RegexOptions.IgnoreCase);
+                    if (publishedMatch.Success)
                     {
-                        currentOem = m1.Groups[1].Value;
+                        currentOem = publishedMatch.Groups[1].Value;
                         continue;
                     }
-                    Match m2 = Regex.Match(line, @"^Original Name\s*:\s*(.+)$", RegexOptions.IgnoreCase);
-                    if (m2.Success && currentOem != null &&
-                        m2.Groups[1].Value.Trim().ToLowerInvariant() == "iddsampledriver.inf")
+                    Match originalMatch = Regex.Match(line, @"^Original Name\s*:\s*(.+)$", RegexOptions.IgnoreCase);
+                    if (originalMatch.Success && currentOem != null &&
+                        originalMatch.Groups[1].Value.Trim().ToLowerInvariant() == "iddsampledriver.inf")
                     {
                         oemPackages.Add(currentOem);
                         // Reset after a match so a later Original Name line cannot pair with an
