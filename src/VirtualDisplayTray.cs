@@ -736,9 +736,9 @@ namespace VirtualDisplayTrayApp
 
         public static bool IsDeviceInstalled()
         {
-            IntPtr s; SP_DEVINFO_DATA d;
-            bool found = FindDevice(out s, out d);
-            if (found) SetupDiDestroyDeviceInfoList(s);
+            IntPtr devInfoSet; SP_DEVINFO_DATA data;
+            bool found = FindDevice(out devInfoSet, out data);
+            if (found) SetupDiDestroyDeviceInfoList(devInfoSet);
             return found;
         }
 
