@@ -376,10 +376,10 @@ namespace VirtualDisplayTrayApp
         // ============================================================
         private void UninstallApp()
         {
-            DialogResult ok = MessageBox.Show(
+            DialogResult answer = MessageBox.Show(
                 "This will turn off the virtual display, remove the driver, and delete Virtual Display Tray completely (including its auto-start entry).\n\nContinue?",
                 "Uninstall Virtual Display Tray", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-            if (ok != DialogResult.Yes) return;
+            if (answer != DialogResult.Yes) return;
 
             Log("Uninstalling app completely...");
 
